@@ -51,7 +51,7 @@ public static class ClayArchive
 
         // The live window is reset rather than refetched. Pruned months become ordinary archived
         // months once they leave the window, and the next sync writes them then.
-        var specs = tables.SelectMany(t => t.Months).DistinctBy(m => m.Dataset).ToList();
+        var specs = tables.SelectMany(t => t.Monthly).DistinctBy(m => m.Dataset).ToList();
         foreach (var rut in companies)
         {
             // Per-account datasets (the bank-statement tables) have the account on the path, so each

@@ -239,7 +239,7 @@ public static class ClayCatalog
             Name: $"{Group} Companies",
             Title: "Companies",
             Description: "The companies chosen (GET /v2/companies): RUT, name, giro, tax regime.",
-            M: $"List.Select(ClayPages(\"v2/companies\", []), each List.Contains(ClayCompanyList, [rut]))",
+            Source: $"List.Select(ClayPages(\"v2/companies\", []), each List.Contains(ClayCompanyList, [rut]))",
             Columns: new[]
             {
                 C("Company RUT", "r[rut]"),
@@ -259,7 +259,7 @@ public static class ClayCatalog
             // Each account carries the names of its level 1 to 3 ancestors, found
             // by company and the code cut at its dots, and the first name its
             // code has in any company.
-            M: "let\n" +
+            Source: "let\n" +
                "    Items = ClayEach(\"v2/accounting/chart-of-accounts\", []),\n" +
                "    Keys = List.Transform(Items, each [company_rut] & \"|\" & [code]),\n" +
                "    Names = Record.FromList(List.Transform(Items, each [name]), Keys),\n" +
@@ -302,7 +302,7 @@ public static class ClayCatalog
             Title: "Ledger (Libro Diario)",
             Description: "Every move of every entry, month by month (GET /v2/accounting/daily-book): account, date, " +
                 "debit, credit, and the document and counterpart behind it. Each year opens with its apertura entry.",
-            M: $"ClayMonthly(\"daily-book\", \"v2/accounting/daily-book\", [], \"accounting_date_from\", \"accounting_date_to\")",
+            Source: $"ClayMonthly(\"daily-book\", \"v2/accounting/daily-book\", [], \"accounting_date_from\", \"accounting_date_to\")",
             Columns: new[]
             {
                 C("Company RUT", "r[company_rut]"),
@@ -328,7 +328,7 @@ public static class ClayCatalog
             Title: "Tax documents (DTE)",
             Description: "The electronic tax documents issued and received, month by month (GET /v2/obligations/dte): " +
                 "facturas, boletas, notas de crédito and débito with their SII code, net, VAT, total, due date and what is still unpaid.",
-            M: $"ClayMonthly(\"dte\", \"v2/obligations/dte\", [], \"date_from\", \"date_to\")",
+            Source: $"ClayMonthly(\"dte\", \"v2/obligations/dte\", [], \"date_from\", \"date_to\")",
             Columns: new[]
             {
                 C("DTE ID", "r[id]"),
@@ -361,7 +361,7 @@ public static class ClayCatalog
             Name: $"{Group} Honorarios",
             Title: "Boletas de honorarios",
             Description: "The boletas de honorarios, month by month (GET /v2/obligations/honorarios): gross, retention and what is still unpaid.",
-            M: $"ClayMonthly(\"honorarios\", \"v2/obligations/honorarios\", [], \"date_from\", \"date_to\")",
+            Source: $"ClayMonthly(\"honorarios\", \"v2/obligations/honorarios\", [], \"date_from\", \"date_to\")",
             Columns: new[]
             {
                 C("Company RUT", "r[company_rut]"),
@@ -383,7 +383,7 @@ public static class ClayCatalog
             Title: "Customers and suppliers",
             Description: "Each company's customers and suppliers (GET /v2/counterparts): RUT, name, giro, credit days, " +
                 "average days to pay and the debt in arrears.",
-            M: "ClayEach(\"v2/counterparts\", [])",
+            Source: "ClayEach(\"v2/counterparts\", [])",
             Columns: new[]
             {
                 C("Counterpart Key", "r[company_rut] & \"|\" & r[company][rut]"),
@@ -406,7 +406,7 @@ public static class ClayCatalog
             Title: "Receivables and payables ageing",
             Description: "What customers owe and what is owed to suppliers today, by counterpart and age bucket " +
                 "(GET /v2/counterparts/aging, is_client true and false): not due, 1-30 ... 180+ days past due.",
-            M: $"let\n    Buckets = {{{string.Join(", ", Buckets.Select((b, i) => $"{{{Str(b.Column)}, {Str(b.Label)}, {i}}}"))}}},\n    Side = (isClient as logical) => List.Combine(List.Transform(ClayEach(\"v2/counterparts/aging\", [is_client = if isClient then \"true\" else \"false\"]), (r) =>\n        List.Transform(List.Select(Buckets, (b) => Record.Field(r[aging], b{{0}}) <> 0), (b) =>\n            [company_rut = r[company_rut], company = r[company], side = if isClient then \"Receivable\" else \"Payable\", bucket = b{{1}}, order = b{{2}}, amount = Record.Field(r[aging], b{{0}})])))\nin\n    Side(true) & Side(false)",
+            Source: $"let\n    Buckets = {{{string.Join(", ", Buckets.Select((b, i) => $"{{{Str(b.Column)}, {Str(b.Label)}, {i}}}"))}}},\n    Side = (isClient as logical) => List.Combine(List.Transform(ClayEach(\"v2/counterparts/aging\", [is_client = if isClient then \"true\" else \"false\"]), (r) =>\n        List.Transform(List.Select(Buckets, (b) => Record.Field(r[aging], b{{0}}) <> 0), (b) =>\n            [company_rut = r[company_rut], company = r[company], side = if isClient then \"Receivable\" else \"Payable\", bucket = b{{1}}, order = b{{2}}, amount = Record.Field(r[aging], b{{0}})])))\nin\n    Side(true) & Side(false)",
             Columns: new[]
             {
                 C("Company RUT", "r[company_rut]"),
@@ -423,7 +423,7 @@ public static class ClayCatalog
             Name: $"{Group} Bank Accounts",
             Title: "Bank accounts",
             Description: "Each company's bank accounts (GET /v2/bank-accounts/accounts): bank, number, type, currency and today's balance.",
-            M: "ClayEach(\"v2/bank-accounts/accounts\", [])",
+            Source: "ClayEach(\"v2/bank-accounts/accounts\", [])",
             Columns: new[]
             {
                 C("Bank Account Key", "r[company_rut] & \"|\" & r[account_number]"),
@@ -440,7 +440,7 @@ public static class ClayCatalog
             Name: $"{Group} Bank Balances",
             Title: "Daily bank balances",
             Description: $"Each bank account's balance at the end of each day, month by month (GET /v2/bank-accounts/balances).",
-            M: PerBankAccount("bank-balances", "v2/bank-accounts/balances"),
+            Source: PerBankAccount("bank-balances", "v2/bank-accounts/balances"),
             Columns: new[]
             {
                 C("Bank Account Key", "r[company_rut] & \"|\" & r[account]"),
@@ -458,7 +458,7 @@ public static class ClayCatalog
             Title: "Bank movements",
             Description: $"Every deposit and charge of each bank account, month by month " +
                 $"(GET /v2/bank-accounts/movements), with the documents it is matched to.",
-            M: PerBankAccount("bank-movements", "v2/bank-accounts/movements"),
+            Source: PerBankAccount("bank-movements", "v2/bank-accounts/movements"),
             Columns: new[]
             {
                 C("Movement ID", "r[id]"),
@@ -482,7 +482,7 @@ public static class ClayCatalog
             Title: "Bank matches",
             Description: "Each match of a bank movement to a tax document, month by month of the movement " +
                 "(GET /v2/bank-accounts/matches): the folio, the kind of document, the amount matched.",
-            M: $"ClayMonthly(\"bank-matches\", \"v2/bank-accounts/matches\", [], \"date_from\", \"date_to\")",
+            Source: $"ClayMonthly(\"bank-matches\", \"v2/bank-accounts/matches\", [], \"date_from\", \"date_to\")",
             Columns: new[]
             {
                 C("Company RUT", "r[company_rut]"),
@@ -502,7 +502,7 @@ public static class ClayCatalog
             Title: "Balance de 8 columnas",
             Description: "Each account's debits, credits, balance and its asset, liability, loss or gain column, " +
                 "a year at a time from January 1 (GET /v2/accounting/balance, the tax report): the trial balance as Clay prints it.",
-            M: $"List.Combine(List.Transform(ClayCompanyList, (rut) =>\n" +
+            Source: $"List.Combine(List.Transform(ClayCompanyList, (rut) =>\n" +
                $"    List.Combine(List.Transform({Years}, (y) =>\n" +
                $"        List.Transform(ClayPages(\"v2/accounting/balance\", [company_rut = rut, accounting_date_from = Text.From(y) & \"-01-01\", accounting_date_to = Text.From(y) & \"-12-31\"]), (r) => r & [company_rut = rut, year = y])))))",
             Columns: new[]
@@ -529,7 +529,7 @@ public static class ClayCatalog
             Title: "Income statement by cost centre",
             Description: "The income statement (EERR) by month, account and cost centre, a year at a time " +
                 "(GET /v2/accounting/income-statement, level4, expand_cost_centers).",
-            M: $"List.Combine(List.Transform(ClayCompanyList, (rut) =>\n" +
+            Source: $"List.Combine(List.Transform(ClayCompanyList, (rut) =>\n" +
                $"    List.Combine(List.Transform({Years}, (y) =>\n" +
                $"        List.Transform(ClayPages(\"v2/accounting/income-statement\", [company_rut = rut, year = Text.From(y), level = \"level4\", expand_cost_centers = \"true\"]), (r) => r & [company_rut = rut, year = y])))))",
             Columns: new[]
@@ -554,7 +554,7 @@ public static class ClayCatalog
             Title: "Payroll cost",
             Description: "Each employee's cost to the company by month (GET /v2/payroll/company-cost, from " +
                 "BUK or Talana): gross income, employer contributions, company cost.",
-            M: $"List.Combine(List.Transform(ClayCompanyList, (rut) =>\n" +
+            Source: $"List.Combine(List.Transform(ClayCompanyList, (rut) =>\n" +
                $"    List.Combine(List.Transform({Years}, (y) =>\n" +
                $"        let\n" +
                $"            From = List.Max({{#date(y, 1, 1), Date.StartOfMonth(ClayFrom)}}),\n" +
@@ -584,7 +584,7 @@ public static class ClayCatalog
             Title: "Fixed assets",
             Description: "The fixed assets register (GET /v2/fixed-assets): description, account, purchase and " +
                 "activation dates, value, method and useful life.",
-            M: $"ClayEach(\"v2/fixed-assets\", [limit = \"200\"])",
+            Source: $"ClayEach(\"v2/fixed-assets\", [limit = \"200\"])",
             Columns: new[]
             {
                 C("Asset ID", "r[id]"),
@@ -607,7 +607,7 @@ public static class ClayCatalog
             Title: "Calendar",
             Description: $"A day a row from the first year read to the end of this year: year, quarter, month " +
                 $"(Spanish names).",
-            M: $"let\n    First = Date.StartOfYear(ClayFrom),\n    Last = Date.EndOfYear(Date.From(DateTime.LocalNow()))\nin\n    List.Transform(List.Dates(First, Duration.Days(Last - First) + 1, #duration(1, 0, 0, 0)), (d) => [day = d])",
+            Source: $"let\n    First = Date.StartOfYear(ClayFrom),\n    Last = Date.EndOfYear(Date.From(DateTime.LocalNow()))\nin\n    List.Transform(List.Dates(First, Duration.Days(Last - First) + 1, #duration(1, 0, 0, 0)), (d) => [day = d])",
             Columns: new[]
             {
                 C("Date", "r[day]", ClayKind.Date),
@@ -630,7 +630,7 @@ public static class ClayCatalog
         Name: $"{Group} Cost Centres",
         Title: "Cost centres",
         Description: "Each company's cost centres, from the income statement by cost centre and the payroll's areas.",
-        M: "let\n" +
+        Source: "let\n" +
            "    FromResults = List.Transform(Table.ToRecords(Table.Distinct(Table.SelectColumns(#\"Clay Results\", {\"Company RUT\", \"Cost Centre\"}))), each [rut = [Company RUT], name = [Cost Centre]]),\n" +
            "    FromPayroll = List.Transform(Table.ToRecords(Table.Distinct(Table.SelectColumns(#\"Clay Payroll\", {\"Company RUT\", \"Area\"}))), each [rut = [Company RUT], name = if [Area] = null then \"Sin Centro de Costo\" else [Area]]),\n" +
            "    All = FromResults & FromPayroll\n" +

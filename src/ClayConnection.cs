@@ -174,7 +174,7 @@ public sealed class ClayConnection
 public sealed record ClayLoadRequest(
     string Address,
     IReadOnlyList<string> Companies,
-    IReadOnlyList<string> Tables,
+    IReadOnlyList<string>? Tables,
     DateOnly From,
     int LiveMonths = 2,
     bool RebuildArchive = false,

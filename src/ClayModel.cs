@@ -226,14 +226,14 @@ public static class ClayModel
                 // get the plain "0" format instead of the money format.
                 var count = c.Name is "Level" or "SII Code" or "Year" or "Month Number" or "Credit Days" or "Useful Life Months"
                          or "Tax Useful Life Months" or "Inventory Number" or "Sign" or "Bucket Order";
-                // Format and summarisation apply only to Money and Count columns. For other kinds
+                // Format and summarisation apply only to Number and Whole columns. For other kinds
                 // both stay null.
                 var e = new ColumnEdit(t.Name, c.Name)
                 {
                     Hidden = id ? true : null,
-                    Format = c.Kind is ClayKind.Money or ClayKind.Count ? count ? "0" : Money : null,
+                    Format = c.Kind is ClayKind.Number or ClayKind.Whole ? count ? "0" : Money : null,
                     // Identifiers and counters such as years make no sense summed.
-                    SummarizeBy = c.Kind is ClayKind.Money or ClayKind.Count ? (id || count ? "none" : null) : null,
+                    SummarizeBy = c.Kind is ClayKind.Number or ClayKind.Whole ? (id || count ? "none" : null) : null,
                 };
                 // An edit that sets nothing would be a no-op, so it is skipped.
                 if (e.Hidden is not null || e.Format is not null || e.SummarizeBy is not null)

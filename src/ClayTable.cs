@@ -13,7 +13,7 @@ public sealed record ClayTable(
     string Description,
     string Source,                       // Power Query 表达式
     IReadOnlyList<ClayColumn> Columns,
-    IReadOnlyList<ClayMonthly> Months,
+    IReadOnlyList<ClayMonthly> Monthly,
     bool Default = true,
     string[]? Needs = null)
 {

@@ -47,7 +47,7 @@ public sealed class ClayTools(IStudioHost host)
             var p = ClayModel.ReadParameters(Studio.Core.Project.StudioProject.Open(folder));
             // A project's setup is read from its own parameters. Only tables whose names start
             // with "Clay " are listed, compared case-sensitively.
-            project = new { name = host.ProjectName, setup = p is { } v ? new { v.Companies, v.Tables, from = v.From.ToString("yyyy-MM-dd") } : null, tables = host.Tables.Where(t => t.Name.StartsWith("Clay ", StringComparison.Ordinal)).Select(t => new { t.Name, t.Rows }), readLive = ClayArchive.Summary(folder).Select(a => new { from = a.From, through = a.Through, rows = a.Rows, refreshed = a.Refreshed, table = a.Item5 }) };
+            project = new { name = host.ProjectName, setup = p is { } v ? new { v.Address, v.Companies, from = v.From.ToString("yyyy-MM-dd") } : null, tables = host.Tables.Where(t => t.Name.StartsWith("Clay ", StringComparison.Ordinal)).Select(t => new { t.Name, t.Rows }), readLive = ClayArchive.Summary(folder).Select(a => new { company = a.Company, dataset = a.Dataset, months = a.Months, first = a.First, last = a.Last }) };
         }
         return Out(new
         {
@@ -99,7 +99,7 @@ public sealed class ClayTools(IStudioHost host)
             return Out(new
             {
                 companies = result.Companies, from = first.ToString("yyyy-MM-dd"),
-                tables = result.Tables.Select(t => new { name = t.Name, rows = t.Rows }),
+                tables = result.Tables.Select(t => new { name = t.Table, rows = t.Rows }),
                 relationships = result.Relationships, measures = result.Measures, pages = result.Pages,
                 refresh = new { written = result.Archive.Written, kept = result.Archive.Kept, removed = result.Archive.Removed },
                 requests = result.Requests,
