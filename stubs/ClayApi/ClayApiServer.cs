@@ -61,7 +61,7 @@ public sealed class ClayData(string file)
             items = (_root["companies"] as JsonArray ?? []).Where(c => opens.Contains((string?)c!["rut"] ?? ""))!;
         else if (_root["paths"]?[path] is JsonObject spec)
         {
-            var ruts = query.TryGetValue("company_rut", out var r) ? r.ToString().Split(',').ToList() : opens;
+            var ruts = query.TryGetValue("company_rut", out var r) ? [r.ToString()] : opens;
             if (ruts.FirstOrDefault(x => !opens.Contains(x)) is { } closed)
                 return Error(403, "FORBIDDEN", $"This token has no access to the company {closed}.");
             items = ruts.SelectMany(x => spec["items"]?[x] as JsonArray ?? [])!;
@@ -88,7 +88,7 @@ public sealed class ClayData(string file)
         return Data(new JsonObject
         {
             ["items"] = page,
-            ["pagination"] = new JsonObject { ["has_more"] = offset + limit < all.Count, ["next_offset"] = offset + limit, ["total"] = all.Count },
+            ["pagination"] = new JsonObject { ["has_more"] = offset + limit < all.Count, ["next_offset"] = offset + limit },
         });
     }
 
