@@ -72,11 +72,12 @@ public sealed class ClayData(string file)
         foreach (var (key, value) in query)
         {
             var v = value.ToString();
+            var day = Day(v);
             if (key is "limit" or "offset" or "company_rut") continue;
             if (dateField is not null && key.EndsWith("_from", StringComparison.Ordinal))
-                items = items.Where(i => Day(i[dateField]) >= Day(v));
+                items = items.Where(i => Day(i[dateField]) >= day);
             else if (dateField is not null && key.EndsWith("_to", StringComparison.Ordinal))
-                items = items.Where(i => Day(i[dateField]) <= Day(v));
+                items = items.Where(i => Day(i[dateField]) <= day);
             else
                 items = items.Where(i => i[key]?.ToString() == v);
         }
