@@ -214,7 +214,7 @@ public sealed class ClayClient : IDisposable
 			}
 			// Clay's next_offset wins when it is a whole number; otherwise the offset steps by the
 			// page size, e.g. 0, 500, 1000 with the default of 500.
-			q["offset"] = page.TryGetProperty("next_offset", out var next) && next.TryGetInt32(out var n)
+			q["offset"] = page.TryGetProperty("next_offset", out var next) && next.ValueKind == JsonValueKind.Number && next.TryGetInt32(out var n)
 				? n.ToString() : (int.Parse(q["offset"]!) + pageSize).ToString();
 		}
 		return all;
@@ -227,7 +227,7 @@ public sealed class ClayClient : IDisposable
 		// Missing fields become empty text and a missing or non-integer count becomes 0, so the
 		// call never fails on an incomplete answer.
 		return new ClayUser(Text(body, "user_id") ?? "", Text(body, "name") ?? "",
-			body.TryGetProperty("organizations_count", out var n) && n.TryGetInt32(out var count) ? count : 0);
+			body.TryGetProperty("organizations_count", out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out var count) ? count : 0);
 	}
 
 	/// <summary>The companies the token opens, sorted by name.</summary>

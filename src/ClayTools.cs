@@ -15,7 +15,7 @@ public sealed class ClayTools(IStudioHost host)
     /// stated here so the assistant never asks for the token in the chat and knows why a load can
     /// stop.
     /// </summary>
-    public const string Instructions = "DalvoNex (clay.cl, the Chilean accounting and ERP SaaS): clay_status says whether Clay is set up and what the open project has of it; clay_companies lists the companies the person's token reaches; clay_load loads companies (by name or RUT) into the open project: Clay's tables as Open Query (M) queries, a starter model (ledger, tax documents, accounts, counterparts, banks, cost centres, payroll; measures for revenue, gross margin, EBITDA, balances, VAT, receivables and their ageing, cash) and report pages (clay-statements, clay-cash, clay-receivables, clay-cost-centres). The token is the person's to enter in the DalvoNex tab: never ask for it in the chat. Clay allows a token 1,000 requests an hour; closed months are kept on this computer, so a refresh reads only the open ones.";
+    public const string Instructions = "DalvoNex (clay.cl, the Chilean accounting and ERP SaaS): clay_status says whether Clay is set up and what the open project has of it; clay_companies lists the companies the person's token reaches; clay_load loads companies (by name or RUT) into the open project: Clay's tables as Power Query (M) queries, a starter model (ledger, tax documents, accounts, counterparts, banks, cost centres, payroll; measures for revenue, gross margin, EBITDA, balances, VAT, receivables and their ageing, cash) and report pages (clay-statements, clay-cash, clay-receivables, clay-cost-centres). The token is the person's to enter in the DalvoNex tab: never ask for it in the chat. Clay allows a token 1,000 requests an hour; closed months are kept on this computer, so a refresh reads only the open ones.";
 
     /// <summary>
     /// Relaxed escaping keeps accented Spanish names readable in the answers. Nulls are dropped, so
@@ -47,7 +47,7 @@ public sealed class ClayTools(IStudioHost host)
             var p = ClayModel.ReadParameters(Studio.Core.Project.StudioProject.Open(folder));
             // A project's setup is read from its own parameters. Only tables whose names start
             // with "Clay " are listed, compared case-sensitively.
-            project = new { name = host.ProjectName, setup = p is { } v ? new { v.Address, v.Companies, from = v.From.ToString("yyyy-MM-dd") } : null, tables = host.Tables.Where(t => t.Name.StartsWith("Clay ", StringComparison.Ordinal)).Select(t => new { t.Name, t.Rows }), readLive = ClayArchive.Summary(folder).Select(a => new { company = a.Company, dataset = a.Dataset, months = a.Months, first = a.First, last = a.Last }) };
+            project = new { name = host.ProjectName, setup = p is { } v ? new { v.Address, v.Companies, from = v.From.ToString("yyyy-MM-dd") } : null, tables = host.Tables.Where(t => t.Name.StartsWith("Clay ", StringComparison.Ordinal)).Select(t => new { t.Name, t.Rows }), archive = ClayArchive.Summary(folder).Select(a => new { company = a.Company, dataset = a.Dataset, months = a.Months, first = a.First, last = a.Last }) };
         }
         return Out(new
         {

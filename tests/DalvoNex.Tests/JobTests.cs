@@ -137,7 +137,7 @@ public sealed class JobTests(ClayServer server) : IClassFixture<ClayServer>, IDi
         var setup = status.GetProperty("project").GetProperty("setup");
         Assert.Equal((server.Address, "76570751", "2026-01-01"),
             (setup.GetProperty("Address").GetString(), setup.GetProperty("Companies")[0].GetString(), setup.GetProperty("from").GetString()));
-        var kept = status.GetProperty("project").GetProperty("readLive")[0];
+        var kept = status.GetProperty("project").GetProperty("archive")[0];
         Assert.Equal(("76570751", "daily-book", "2026-01"), (kept.GetProperty("company").GetString(), kept.GetProperty("dataset").GetString(), kept.GetProperty("first").GetString()));
         Assert.Contains(status.GetProperty("project").GetProperty("tables").EnumerateArray(), t => t.GetProperty("Name").GetString() == "Clay Ledger");
         Assert.Equal("Ana Soto", status.GetProperty("user").GetString());

@@ -108,17 +108,27 @@ public sealed class RuleTests : IDisposable
         var pages = new Answers(
             Answer(HttpStatusCode.OK, """{"data": {"items": [{"n": 1}, {"n": 2}], "pagination": {"has_more": true, "next_offset": 2}}}"""),
             Answer(HttpStatusCode.OK, """{"data": {"items": [{"n": 3}], "pagination": {"has_more": true}}}"""),
-            Answer(HttpStatusCode.OK, """{"data": {"items": [{"n": 4}], "pagination": {"has_more": "yes"}}}"""));
+            Answer(HttpStatusCode.OK, """{"data": {"items": [{"n": 4}], "pagination": {"has_more": true, "next_offset": null}}}"""),
+            Answer(HttpStatusCode.OK, """{"data": {"items": [{"n": 5}], "pagination": {"has_more": "yes"}}}"""));
         using var client = new ClayClient("https://api.clay.cl/", "secret", pages);
 
         var items = await client.ItemsAsync("/v2/obligations/dte", new Dictionary<string, string?> { ["company_rut"] = "76570751", ["limit"] = "9" }, 2);
 
-        Assert.Equal([1, 2, 3, 4], items.Select(i => i.GetProperty("n").GetInt32()));
+        Assert.Equal([1, 2, 3, 4, 5], items.Select(i => i.GetProperty("n").GetInt32()));
         Assert.Equal([
             "/v2/obligations/dte?company_rut=76570751&limit=2&offset=0 Bearer secret",
             "/v2/obligations/dte?company_rut=76570751&limit=2&offset=2 Bearer secret",
-            "/v2/obligations/dte?company_rut=76570751&limit=2&offset=4 Bearer secret"], pages.Asked);
-        Assert.Equal(3, client.Requests);
+            "/v2/obligations/dte?company_rut=76570751&limit=2&offset=4 Bearer secret",
+            "/v2/obligations/dte?company_rut=76570751&limit=2&offset=6 Bearer secret"], pages.Asked);
+        Assert.Equal(4, client.Requests);
+    }
+
+    [Fact]
+    public async Task ClayClient_reads_a_count_that_is_not_a_number_as_0()
+    {
+        using var client = new ClayClient("https://api.clay.cl", "t",
+            new Answers(Answer(HttpStatusCode.OK, """{"data": {"user_id": "u1", "name": "Ana", "organizations_count": null}}""")));
+        Assert.Equal(new ClayUser("u1", "Ana", 0), await client.MeAsync());
     }
 
     [Fact]
