@@ -277,7 +277,7 @@ public static class ClayModel
         // The shared expressions are written first, because the table Ms written next refer to
         // them.
         foreach (var (name, text) in ClayCatalog.Expressions(address, companies, from))
-            project.WriteExpression(name, text, "Clay");
+            project.WriteExpression(name, text, ClayCatalog.Group);
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var t in tables)
         {
@@ -288,7 +288,7 @@ public static class ClayModel
             // The declared columns come from the catalog, not from running the query, so the
             // schema exists before any refresh.
             project.WriteTable(query, t.Columns.Select(c => new ResultColumn(c.Name, ClayCatalog.DuckType(c.Kind))).ToList());
-            project.SetQueryGroup(t.Name, "Clay");
+            project.SetQueryGroup(t.Name, ClayCatalog.Group);
             project.SetTable(t.Name, description: t.Description);
             // The set ignores case, which keeps a table from being counted twice under another
             // casing.

@@ -8,7 +8,7 @@ namespace TorbeRex.DalvoNex;
 public sealed class ClaySettings
 {
 	/// <summary>Clay's address.</summary>
-	public string Address { get; set; } = "https://api.clay.cl";
+	public string Address { get; set; } = ClayCatalog.DefaultAddress;
 
 	/// <summary>The companies to sign into, by RUT. Empty means ALL the companies the
 	/// token opens.</summary>

@@ -40,7 +40,7 @@ public sealed class ClayTools(IStudioHost host)
         // Without a token, the DalvoNex tab is opened for the person to enter it. The status is
         // still answered.
         if (!clay.HasToken(s.Address))
-            host.ShowPluginView("torberex.dalvonex", "dalvonex");
+            host.ShowPluginView(ClayConnection.PluginId, "dalvonex");
         object? project = null;
         if (host.HasProject && host.ProjectFolder is { } folder)
         {
