@@ -1,4 +1,3 @@
-using System.Net;
 using TorbeRex.Studio.Core.Project;
 using TorbeRex.Studio.Sdk;
 

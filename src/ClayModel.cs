@@ -20,7 +20,7 @@ public static class ClayModel
     /// <summary>
     /// These quoted table references are written the way DAX expects.
     /// </summary>
-    private const string L = "'Clay Ledger'", A = "'Clay Accounts'";
+    private const string Ledger = "'Clay Ledger'", Accounts = "'Clay Accounts'";
 
     /// <summary>
     /// The relationship name is built from its ends, for example "Clay Ledger[Date] to Clay Date".
