@@ -1,4 +1,4 @@
 namespace TorbeRex.DalvoNex;
 
-/// Métrica DAX definida en código.
+/// <summary>A DAX measure defined in code.</summary>
 public sealed record ClayMeasure(string Table, string Name, string Dax, string Format, string Folder, string Description, params string[] Reads);

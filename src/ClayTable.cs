@@ -1,25 +1,25 @@
 namespace TorbeRex.DalvoNex;
 
 /// <summary>
-/// 「一张表」的描述：数据从哪来、拆哪些列（维度 / 12 个月指标）、默认显不显示。
-/// 这里只回答「生成哪条 M 语句」一个问题。
+/// One table the connector loads: where its data comes from, the columns it projects and whether it loads by default.
+/// It answers one question only: which M query makes it.
 /// </summary>
-/// <param name="Name">表名，例如 <c>金蝶_医疗美容_科室线_11</c>。</param>
-/// <param name="Default">false = 按需开启。</param>
-/// <param name="Needs">用到的数据源清单。null = 没有显式声明。</param>
+/// <param name="Name">The table's name, for example <c>Clay Ledger</c>.</param>
+/// <param name="Default">false = loaded only when chosen.</param>
+/// <param name="Needs">The other tables it reads, by Name. null = none declared.</param>
 public sealed record ClayTable(
     string Name,
     string Title,
     string Description,
-    string Source,                       // Power Query 表达式
+    string Source,                       // a Power Query expression
     IReadOnlyList<ClayColumn> Columns,
     IReadOnlyList<ClayMonthly> Monthly,
     bool Default = true,
     string[]? Needs = null)
 {
     /// <summary>
-    /// 生成 Power Query（M）查询表达式：
-    /// 先 let Source = 这张表的数据源，逐行投影成固定列，再按声明的类型收口。
+    /// The Power Query (M) query: Source is the table's source, each row is projected into the
+    /// declared columns, and the columns then get their declared types.
     /// </summary>
     public string M()
     {
